@@ -27,6 +27,7 @@ namespace Refit.Implementation
         [global::System.Diagnostics.CodeAnalysis.DynamicDependency(global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.All, typeof(Generated))]
         public static void Initialize()
         {
+            global::Refit.RestService.RegisterGeneratedFactory<global::prinevex.Pos.Core.Sync.IServerApi>((client, requestBuilder) => new prinevexPosCoreSyncIServerApi(client, requestBuilder));
         }
 
         [ExcludeFromCodeCoverage]

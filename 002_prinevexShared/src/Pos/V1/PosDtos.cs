@@ -59,3 +59,55 @@ public record PosReturnLineDto
     /// <summary>Ставка НДС (%) исходной строки чека — возврат считается в той же ставке.</summary>
     public decimal VatPercent            { get; init; }
 }
+
+/// <summary>Продажа (или возврат) кассы для выгрузки на сервер.</summary>
+public record PosSaleDto
+{
+    public required Guid ClientSaleId { get; init; }
+    public required DateTime OccurredAt { get; init; }
+    public Guid? CustomerId { get; init; }
+    public Guid? CashierUserId { get; init; }
+    public Guid? RetailPointId { get; init; }
+    public Guid? CashShiftId { get; init; }
+    public bool IsReturn { get; init; }
+    public Guid? ReferenceSaleId { get; init; }
+    /// <summary>0 — наличные, 1 — карта, 3 — бонусы, 99 — смешанная.</summary>
+    public required int Payment { get; init; }
+    public decimal PaidCash { get; init; }
+    public decimal PaidCard { get; init; }
+    public decimal PaidBonus { get; init; }
+    public string? Notes { get; init; }
+    public string? LoyaltyCardNumber { get; init; }
+    public decimal LoyaltyDiscount { get; init; }
+    public Guid? PromotionId { get; init; }
+    public string? PromotionCode { get; init; }
+    public decimal PromotionDiscount { get; init; }
+    public required IReadOnlyList<PosSaleLineDto> Lines { get; init; }
+}
+
+public record PosSaleLineDto
+{
+    public required Guid ProductId { get; init; }
+    public required decimal Quantity { get; init; }
+    public required decimal UnitPrice { get; init; }
+    /// <summary>Вся скидка строки: ручная + авто + её доля скидки на чек.</summary>
+    public decimal Discount { get; init; }
+    public decimal VatPercent { get; init; }
+}
+
+public record PosSaleBatchDto
+{
+    public required IReadOnlyList<PosSaleDto> Sales { get; init; }
+}
+
+public record PosSaleBatchResponse
+{
+    public required IReadOnlyList<PosSaleAcceptedDto> Accepted { get; init; }
+    public required IReadOnlyList<PosSaleFailedDto> Failed { get; init; }
+}
+
+/// <summary>Актуальная версия кассы на сервере.</summary>
+public record PosVersionDto
+{
+    public required string Version { get; init; }
+}
