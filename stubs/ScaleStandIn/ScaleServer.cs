@@ -24,9 +24,9 @@ public sealed class ScaleServer : IDisposable
         _ = AcceptLoop();
     }
 
-    /// <summary>Кадр SOH STX ±NNNN.NNNkg ETX EOT.</summary>
+    /// <summary>Кадр SOH STX ±NNNN.NNNkg C ETX EOT; контрольный байт C у заглушки всегда '0'.</summary>
     public byte[] Frame() =>
-        [MassaK.SOH, MassaK.STX, .. Encoding.ASCII.GetBytes(Kg.ToString("+0000.000;-0000.000", CultureInfo.InvariantCulture) + "kg"), MassaK.ETX, MassaK.EOT];
+        [MassaK.SOH, MassaK.STX, .. Encoding.ASCII.GetBytes(Kg.ToString("+0000.000;-0000.000", CultureInfo.InvariantCulture) + "kg0"), MassaK.ETX, MassaK.EOT];
 
     private async Task AcceptLoop()
     {

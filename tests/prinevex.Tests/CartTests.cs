@@ -98,6 +98,12 @@ public class CartTests : IDisposable
 
         _cart.AddProduct(_store.GetProduct(NoPrice)!);
         Assert.Equal("Молоко козье", Assert.Single(_cart.LinesWithoutPrice()).Name);
+
+        // цена с ценника — своя строка по своей цене
+        _cart.Clear();
+        _cart.AddProduct(_store.GetProduct(Milk)!);
+        _cart.AddProduct(_store.GetProduct(Milk)!, 1, 450);
+        Assert.Equal(950m, _cart.Totals().Total);
     }
 
     [Fact]

@@ -62,6 +62,16 @@ public class DeviceTests
         File.WriteAllText(Path.Combine(root2, PosDataDir.NewName + ".migrating"), "not a folder");
         Assert.Equal(old2, PosDataDir.Resolve(root2));
         Assert.StartsWith("перенос не удался", PosDataDir.LastResult);
+
+        // слияние сорвалось на середине — скопированные файлы данных не выдают новую папку за перенесённую
+        var root3 = Base();
+        var old3 = Directory.CreateDirectory(Path.Combine(root3, PosDataDir.OldName)).FullName;
+        File.WriteAllText(Path.Combine(old3, "catalog.db"), "db");
+        Directory.CreateDirectory(Path.Combine(old3, "logs"));
+        File.WriteAllText(Path.Combine(old3, "logs", "a.log"), "log");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root3, PosDataDir.NewName)).FullName, "logs"), "file");
+        Assert.Equal(old3, PosDataDir.Resolve(root3));
+        Assert.Equal(old3, PosDataDir.Resolve(root3));
         var empty = Base();
         Assert.True(Directory.Exists(PosDataDir.Resolve(empty)));
         Assert.Equal("старых данных нет", PosDataDir.LastResult);
@@ -97,6 +107,7 @@ public class DeviceTests
         Assert.Equal("FF 01 02 53 20 31 2E 32 33 35 6B 67 03 04", r.RawHex);
         Assert.Equal(-12.5m, MassaK.ParseWeight("-0012,50кг", out var unit));
         Assert.Equal(1.25m, MassaK.ParseWeight("1250 g", out unit));
+        Assert.Equal((1.25m, (byte)'7'), MassaK.ParseFrame(Frame("+0001.25" + "7"), out _) is { } c ? (c.Kg, c.Control) : default);
         Assert.Equal("g", unit);
         Assert.Null(MassaK.ParseWeight("ERR", out _));
     }
@@ -114,7 +125,7 @@ public class DeviceTests
         Assert.StartsWith("нет ETX", e3);
         Assert.Null(MassaK.ParseFrame([MassaK.SOH, MassaK.STX, MassaK.ETX], out var e4));
         Assert.StartsWith("пустой payload", e4);
-        Assert.Null(MassaK.ParseFrame(Frame("ERR"), out var e5));
+        Assert.Null(MassaK.ParseFrame(Frame("ERR" + "0"), out var e5));
         Assert.Equal("не распознан вес в «ERR»", e5);
     }
 }

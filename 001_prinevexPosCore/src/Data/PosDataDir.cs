@@ -61,6 +61,7 @@ public static class PosDataDir
     {
         var newDir = System.IO.Path.Combine(baseDir, NewName);
         var oldDir = System.IO.Path.Combine(baseDir, OldName);
+        var merged = new List<string>(); // файлы, записанные слиянием в новую папку
 
         try
         {
@@ -94,7 +95,7 @@ public static class PosDataDir
                     // overwritten in an existing newDir. Other files already there keep their
                     // contents.
                     if (!File.Exists(dst) || DataFiles.Contains(rel) || rel.StartsWith("catalog.db", StringComparison.OrdinalIgnoreCase))
-                        File.Copy(src, dst, overwrite: true);
+                    { merged.Add(dst); File.Copy(src, dst, overwrite: true); }
                 }
                 Directory.Delete(staging, recursive: true);
             }
@@ -117,9 +118,10 @@ public static class PosDataDir
         {
             // перенос не удался — работаем из старой папки.
             LastResult = $"перенос не удался ({ex.GetType().Name}: {ex.Message}) — работаем из {oldDir}";
-            // On failure the partial staging copy is removed best-effort, and the old folder stays
-            // the working one.
+            // On failure the partial staging copy and the files a partial merge wrote into newDir are
+            // removed best-effort, so the next start migrates again; the old folder stays the working one.
             try { var st = newDir + ".migrating"; if (Directory.Exists(st)) Directory.Delete(st, true); } catch { }
+            foreach (var f in merged) try { File.Delete(f); } catch { }
             return oldDir;
         }
     }

@@ -48,7 +48,7 @@ public static partial class MassaK
 
         // The control value is taken from the last payload byte.
         byte? control = payload[^1]; // последний байт payload — контрольный
-        var textSpan = payload;
+        var textSpan = payload[..^1]; // вес — без контрольного байта
         var text = Encoding.ASCII.GetString(textSpan);
 
         var kg = ParseWeight(text, out var unit);

@@ -120,7 +120,7 @@ public sealed class Cart
         => $"У товара «{name}» нет цены продажи — продать нельзя. Назначьте цену в кабинете.";
 
     /// <summary>
-    /// Добавить товар. Обычный — +qty к существующей строке без скидки или новая строка.
+    /// Добавить товар. Обычный — +qty к существующей строке без скидки с той же ценой или новая строка.
     /// Весовой — всегда новая строка с заданным весом.
     /// priceOverride — переопределение цены (ценник/оператор).
     /// </summary>
@@ -142,8 +142,9 @@ public sealed class Cart
             return line;
         }
 
-        // Обычный товар без собственной скидки — объединяется по количеству.
-        var existing = _lines.FirstOrDefault(l => l.ProductId == p.Id && !l.IsWeighed && l.Discount == 0m);
+        // Обычный товар без собственной скидки и с той же ценой — объединяется по количеству.
+        var existing = _lines.FirstOrDefault(l => l.ProductId == p.Id && !l.IsWeighed && l.Discount == 0m
+                                                  && l.UnitPrice == (priceOverride ?? p.Price));
         if (existing != null)
         {
             existing.Quantity += qty;

@@ -32,7 +32,7 @@ public static class LoyaltyMath
 
     /// <summary>Максимум бон к списанию: целые, не больше баланса и чека.</summary>
     public static decimal MaxSpend(decimal balance, decimal total) =>
-        Math.Max(0m, Math.Min(Math.Floor(balance), total));
+        Math.Max(0m, Math.Floor(Math.Min(balance, total)));
 }
 
 public static class VatCalc
