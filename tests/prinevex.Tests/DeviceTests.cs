@@ -107,8 +107,8 @@ public class DeviceTests
         Assert.Equal("FF 01 02 53 20 31 2E 32 33 35 6B 67 03 04", r.RawHex);
         Assert.Equal(-12.5m, MassaK.ParseWeight("-0012,50кг", out var unit));
         Assert.Equal(1.25m, MassaK.ParseWeight("1250 g", out unit));
-        Assert.Equal((1.25m, (byte)'7'), MassaK.ParseFrame(Frame("+0001.25" + "7"), out _) is { } c ? (c.Kg, c.Control) : default);
         Assert.Equal("g", unit);
+        Assert.Equal((1.25m, (byte)'7'), MassaK.ParseFrame(Frame("+0001.25" + "7"), out _) is { } c ? (c.Kg, c.Control) : default);
         Assert.Null(MassaK.ParseWeight("ERR", out _));
     }
 
