@@ -101,8 +101,7 @@ public sealed class PosStore : IDisposable
             // When the product has no system price in this batch, systemPrice stays 0 and
             // $hasPrice=0 makes the upsert keep the stored Price; a new row then gets the literal
             // 0.
-            systemByProduct.TryGetValue(p.Id, out var systemPrice);
-            var hasPrice = systemByProduct.ContainsKey(p.Id);
+            var hasPrice = systemByProduct.TryGetValue(p.Id, out var systemPrice);
             var id = p.Id.ToString();
             pp["$id"].Value = id; pp["$n"].Value = p.Name; pp["$nl"].Value = p.Name.ToLowerInvariant();
             pp["$a"].Value = (object?)p.Article ?? DBNull.Value;
@@ -565,10 +564,9 @@ public sealed class PosStore : IDisposable
 
     private static PosProduct Map(SqliteDataReader r)
     {
-        var id = Guid.Parse(r.GetString(r.GetOrdinal("Id")));
         return new PosProduct
         {
-            Id = id,
+            Id = Guid.Parse(r.GetString(r.GetOrdinal("Id"))),
             Name = r.GetString(r.GetOrdinal("Name")),
             Article = r.IsDBNull(r.GetOrdinal("Article")) ? null : r.GetString(r.GetOrdinal("Article")),
             UnitCode = r.GetString(r.GetOrdinal("UnitCode")),

@@ -39,7 +39,7 @@ public static class BarcodeScan
         // The average uses the first and last timestamps over count−1 gaps, so one long pause in
         // the middle is smoothed out.
         if (charTimestampsMs != null && charTimestampsMs.Count > 1)
-            avgMs = (double)(charTimestampsMs[charTimestampsMs.Count - 1] - charTimestampsMs[0]) / (double)(charTimestampsMs.Count - 1);
+            avgMs = (double)(charTimestampsMs[charTimestampsMs.Count - 1] - charTimestampsMs[0]) / (charTimestampsMs.Count - 1);
 
         // A code with timestamps for one character or fewer is Unknown; an empty code is Empty
         // even when timestamps are present.

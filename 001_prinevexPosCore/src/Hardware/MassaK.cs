@@ -48,8 +48,7 @@ public static partial class MassaK
 
         // The control value is taken from the last payload byte.
         byte? control = payload[^1]; // последний байт payload — контрольный
-        var textSpan = payload[..^1]; // вес — без контрольного байта
-        var text = Encoding.ASCII.GetString(textSpan);
+        var text = Encoding.ASCII.GetString(payload[..^1]); // вес — без контрольного байта
 
         var kg = ParseWeight(text, out var unit);
         // Any earlier EOT warning is kept in front of the weight error, joined with "; ".
