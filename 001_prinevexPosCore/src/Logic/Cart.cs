@@ -63,9 +63,9 @@ public sealed class Cart
 
         // Скидка по карте (накопительная/бонусная): только если достигнут минимум и карта действует.
         var loyalty = new decimal[_lines.Count];
-        // ProgramType 1 and 2 are the only card kinds discounted; any other type, an unusable
+        // Percentage and FixedAmount are the only card kinds discounted; any other type, an unusable
         // card, or a post-promotion sum below MinSubtotal leaves every loyalty entry at zero.
-        if (Card is { Usable: true } c && (c.ProgramType is 1 or 2) && potential.Sum() >= c.MinSubtotal)
+        if (Card is { Usable: true } c && (c.ProgramType is LoyaltyMath.Percentage or LoyaltyMath.FixedAmount) && potential.Sum() >= c.MinSubtotal)
             loyalty = LoyaltyMath.CardDiscount(c.ProgramType, c.Rate, potential, Round);
 
         // AutoDiscount is overwritten on every call, never added to, so repeated repricing does
