@@ -16,9 +16,9 @@ public static class Checkout
         if (cart.IsEmpty) throw new InvalidOperationException("Пустой чек — нечего пробивать.");
 
         // Materialised once so the distributed discount array and the DTO lines share the same
-        // index order; distributed[i] belongs to lines0[i].
-        var lines0 = cart.Lines.ToList();
-        var distributed = DistributeCartDiscount(lines0, cart.CartDiscount);
+        // index order; distributed[i] belongs to lines[i].
+        var lines = cart.Lines.ToList();
+        var distributed = DistributeCartDiscount(lines, cart.CartDiscount);
 
         // More than one nonzero tender gives Mixed; a single tender picks card, then bonus, then
         // cash. With all three at zero the sale is recorded as cash.
@@ -45,7 +45,7 @@ public static class Checkout
             PromotionId = cart.PromotionId,
             PromotionCode = cart.PromoCode,
             PromotionDiscount = cart.PromotionDiscount,
-            Lines = lines0.Select((l, i) => new PosSaleLineDto
+            Lines = lines.Select((l, i) => new PosSaleLineDto
             {
                 ProductId = l.ProductId,
                 Quantity = l.Quantity,
