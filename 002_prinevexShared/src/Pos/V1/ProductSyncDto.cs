@@ -14,7 +14,7 @@ public record ProductSyncDto
 
     public string? Article { get; init; }
 
-    // JSON array несколькиох штрихкодов (BarcodeSet) — не одна строка.
+    // JSON array нескольких штрихкодов (BarcodeSet) — не одна строка.
     public required IReadOnlyList<string> Barcodes { get; init; }
 
     /// <summary>
